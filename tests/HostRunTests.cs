@@ -67,6 +67,11 @@ namespace Subassembly.Tests
             Assert.Equal(expected, output);
             Assert.Equal(0, exitCode);
             Assert.True(File.Exists(Path.Combine(_folder, xamlId + "_Proxy.dll")));
+
+            // A proxy that is already built is loaded without the template.
+            File.Delete(TemplatePath);
+            Assert.Equal(expected, RunHost(className, out exitCode));
+            Assert.Equal(0, exitCode);
         }
 
         [Fact]

@@ -53,13 +53,6 @@ namespace Subassembly
                         isNeedToRebuild = true;
                     }
                 }
-                else
-                {
-                    // With the proxy DLL present but the template absent, the constructor returns
-                    // before InitializeMethods, so every method field stays null and each public
-                    // call below fails on Invoke.
-                    return;
-                }
             }
 
             if (isNeedToRebuild)

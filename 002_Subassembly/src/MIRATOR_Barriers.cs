@@ -48,12 +48,6 @@ namespace Subassembly
                     // write times keep the existing file.
                     if (proxyTime < templateTime) compileNeeded = true;
                 }
-                else
-                {
-                    // Returning here skips InitializeMethods, so every cached member stays null
-                    // when the proxy exists but the template does not.
-                    return;
-                }
             }
 
             if (compileNeeded)

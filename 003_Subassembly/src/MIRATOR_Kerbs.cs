@@ -18,8 +18,7 @@ namespace Subassembly
 
         /// <summary>
         /// Runs once per process, before first use. If the proxy DLL exists but the template is
-        /// missing, it returns before loading, so every method field stays null and each public
-        /// call then throws.
+        /// missing, the existing DLL is loaded.
         /// </summary>
         static MIRATOR_Kerbs()
         {
@@ -44,10 +43,6 @@ namespace Subassembly
                     // keep the existing DLL.
                     if (proxyTime < tplTime)
                         proxyNotExist = true;
-                }
-                else
-                {
-                    return;
                 }
             }
             if (proxyNotExist)

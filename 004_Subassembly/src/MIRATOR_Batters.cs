@@ -44,8 +44,6 @@ namespace Subassembly
                     if (xamlLastWriteTime < tplLastWriteTime)
                         needCompile = true;
                 }
-                else
-                    return;
             }
 
             if (needCompile)
