@@ -92,9 +92,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any failure here, including a missing type (GetType is told to throw), is swallowed
-            // and leaves the fields null or partly set, so the public methods then fail on Invoke
-            // instead of here.
+            // Any failure here, including a missing type (GetType is told to throw), is thrown on
+            // with its cause from the static constructor.
             try
             {
                 // Load assembly
@@ -109,8 +108,9 @@ namespace Subassembly
                 // New instance.
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load proxy assembly!", ex);
             }
         }
 
@@ -130,7 +130,7 @@ namespace Subassembly
                     // Thrown from the static constructor, so it reaches callers as a
                     // TypeInitializationException and the type stays unusable for the rest of the
                     // AppDomain.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
         }

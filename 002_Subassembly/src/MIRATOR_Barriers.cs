@@ -79,7 +79,7 @@ namespace Subassembly
             {
                 Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
                 // Passing true makes GetType throw if the type is absent; the catch below then
-                // leaves the fields null.
+                // throws it on with its cause.
                 Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.MIRATOR_Barriers", true);
                 _DrawMethod = proxyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
@@ -89,8 +89,9 @@ namespace Subassembly
                 // succeeded. GetMethod returns null rather than throwing when a name is not found.
                 _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                throw new ApplicationException("Failed to load proxy assembly!", ex);
             }
         }
 

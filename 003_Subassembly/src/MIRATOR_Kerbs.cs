@@ -78,8 +78,7 @@ namespace Subassembly
 
 
         /// <summary>
-        /// Any failure, such as a missing type or a load error, is swallowed, leaving the fields
-        /// null.
+        /// Any failure, such as a missing type or a load error, is thrown on with its cause.
         /// </summary>
         private static void InitializeMethods(string dllFile)
         {
@@ -95,9 +94,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(t);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-                
+                throw new System.ApplicationException("Failed to load proxy assembly!", ex);
             }
         }
 
@@ -114,7 +113,7 @@ namespace Subassembly
 
                 if (cr.Errors.HasErrors)
                 {
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
         }

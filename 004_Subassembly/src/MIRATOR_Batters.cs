@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.CodeDom.Compiler;
@@ -77,8 +78,8 @@ namespace Subassembly
             try
             {
                 var assembly = Assembly.LoadFrom(dllFile);
-                // The second argument makes a missing type throw, but that throw and any other
-                // load failure are swallowed below, leaving every field null.
+                // The second argument makes a missing type throw; that throw and any other load
+                // failure are thrown on below with their cause.
                 var subassemblyLogicRunType = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.MIRATOR_Batters", true);
 
                 _DrawMethod = subassemblyLogicRunType.GetMethod("Draw");
@@ -88,8 +89,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(subassemblyLogicRunType);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load proxy assembly!", ex);
             }
         }
 
@@ -105,7 +107,7 @@ namespace Subassembly
                 var result = csc.CompileAssemblyFromSource(compileParam, new string[] { sourceCodes });
                 if (result.Errors.HasErrors)
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + result.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, result.Errors.Cast<CompilerError>()));
                 }
             }
         }
