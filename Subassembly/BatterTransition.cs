@@ -73,10 +73,10 @@ namespace Subassembly
                 string[] referencedAssemblies = null;
                 string winformDllFile = "System.Windows.Forms.dll";
                 string csharpDllFile = "Microsoft.CSharp.dll";
-                string mscorelibDllFile = "System.dll";
+                string systemDllFile = "System.dll";
 
                 // These are the only references the template source can use when compiled.
-                referencedAssemblies = new string[] { winformDllFile, csharpDllFile, mscorelibDllFile };
+                referencedAssemblies = new string[] { winformDllFile, csharpDllFile, systemDllFile };
 
                 // Delete existing DLL file and re-create it.
                 if (System.IO.File.Exists(outputDLLPath))

@@ -29,8 +29,8 @@ namespace Subassembly
             var rootDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var proxyDll = Path.Combine(rootDir, "c002a838b5064c13879fff00d6435022_Proxy.dll");
 
-            var xamlDir = Path.GetDirectoryName(Application.ExecutablePath);
-            var tplFile = Path.Combine(xamlDir, "ProxyDllTemplate.tpl");
+            var applicationDir = Path.GetDirectoryName(Application.ExecutablePath);
+            var tplFile = Path.Combine(applicationDir, "ProxyDllTemplate.tpl");
             var needCompile = false;
             if (!File.Exists(proxyDll))
                 needCompile = true;
@@ -38,11 +38,11 @@ namespace Subassembly
             {
                 if (File.Exists(tplFile))
                 {
-                    var xamlLastWriteTime = File.GetLastWriteTime(proxyDll);
+                    var proxyLastWriteTime = File.GetLastWriteTime(proxyDll);
                     var tplLastWriteTime = File.GetLastWriteTime(tplFile);
                     // A template written after the library forces a rebuild, which keeps the
                     // helper library in step with template edits.
-                    if (xamlLastWriteTime < tplLastWriteTime)
+                    if (proxyLastWriteTime < tplLastWriteTime)
                         needCompile = true;
                 }
             }

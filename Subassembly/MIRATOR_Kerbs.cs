@@ -23,15 +23,15 @@ namespace Subassembly
         static MIRATOR_Kerbs()
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string proxyDll = Path.Combine(dir, "2a389821366c437db6e760428bd2ea35" + "_Proxy.dll");
+            string proxyDll = Path.Combine(dir, "2a389821366c437db6e760428bd2ea35_Proxy.dll");
 
             string tplDir = Path.GetDirectoryName(Application.ExecutablePath);
             string tplProxyFile = Path.Combine(tplDir, "ProxyDllTemplate.tpl");
 
-            bool proxyNotExist = false;
+            bool compileNeeded = false;
             if (!File.Exists(proxyDll))
             {
-                proxyNotExist = true;
+                compileNeeded = true;
             }
             else
             {
@@ -42,10 +42,10 @@ namespace Subassembly
                     // Rebuild only when the template was written after the DLL; equal timestamps
                     // keep the existing DLL.
                     if (proxyTime < tplTime)
-                        proxyNotExist = true;
+                        compileNeeded = true;
                 }
             }
-            if (proxyNotExist)
+            if (compileNeeded)
             {
                 // Reached only when the DLL is missing or older. A missing DLL with a missing
                 // template throws here, and the static constructor then fails the type for the
@@ -107,9 +107,9 @@ namespace Subassembly
             CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             cp.GenerateExecutable = false;
 
-            using (CSharpCodeProvider objCSharpCodePrivoder = new CSharpCodeProvider())
+            using (CSharpCodeProvider csharpProvider = new CSharpCodeProvider())
             {
-                CompilerResults cr = objCSharpCodePrivoder.CompileAssemblyFromSource(cp, sourceCodes);
+                CompilerResults cr = csharpProvider.CompileAssemblyFromSource(cp, sourceCodes);
 
                 if (cr.Errors.HasErrors)
                 {
