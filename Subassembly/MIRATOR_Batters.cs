@@ -97,8 +97,7 @@ namespace Subassembly
 
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // The third argument keeps the assembly on disk at outputDLLPath rather than only in
-            // memory.
+            // The third argument asks for debug information in the output.
             var compileParam = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             compileParam.GenerateExecutable = false;
 

@@ -102,8 +102,7 @@ namespace Subassembly
 
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // The third argument, true, asks for the output to be written to disk at
-            // outputDLLPath, which LoadFrom later reads.
+            // The third argument asks for debug information in the output.
             CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             cp.GenerateExecutable = false;
 
