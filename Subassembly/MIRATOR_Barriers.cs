@@ -20,12 +20,6 @@ namespace Subassembly
 
         static MIRATOR_Barriers()
         {
-            _subassemblyProxy = null;
-            _DrawMethod = null;
-            _GetLogicalNamesMethod = null;
-            _GetInputParametersMethod = null;
-            _GetOutputParametersMethod = null;
-
             // The proxy sits beside this assembly, while the template comes from the host
             // executable's folder.
             string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -135,10 +129,6 @@ namespace Subassembly
         public void GetInputParameters()
         {
             _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
-        }
-
-        public MIRATOR_Barriers()
-        {
         }
     }
 }
